@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using NvApiBridgeReader;
 using Xunit;
 
 namespace NvApiBridgeReader.Tests
