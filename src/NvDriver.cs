@@ -66,21 +66,22 @@ namespace NvApiBridgeReader
         {
             ManagementScope scope = new ManagementScope(@"\\.\root\CIMV2");
             ObjectQuery q = new ObjectQuery(@"Select * from Win32_OperatingSystem ");
-            ManagementObjectSearcher s = new ManagementObjectSearcher(scope, q);
-            ManagementObjectCollection c = s.Get();
-
-            // Only the first result is used; the return inside the loop ends the method after it.
-            foreach (ManagementObject m in c)
+            using (ManagementObjectSearcher s = new ManagementObjectSearcher(scope, q))
+            using (ManagementObjectCollection c = s.Get())
             {
-                // Built up front, but the SP part is only used when the major service pack is
-                // above zero, e.g. "Windows 7 Professional SP1 64-bit".
-                string spv = "SP" + m["ServicePackMajorVersion"].ToString();
-                string oa = "";
-                // OSArchitecture is read inside a try so that a missing or unreadable value leaves
-                // the architecture part empty instead of failing the whole report.
-                try { oa = (string)m["OSArchitecture"]; } catch { }
-                return string.Format("{0}{1}{2}", ((string)m["Caption"]).Trim(), " " + 
-                    ((ushort)m["ServicePackMajorVersion"] > 0 ? spv : ""), " " + oa).Trim(); ;
+                // Only the first result is used; the return inside the loop ends the method after it.
+                foreach (ManagementObject m in c)
+                {
+                    // Built up front, but the SP part is only used when the major service pack is
+                    // above zero, e.g. "Windows 7 Professional SP1 64-bit".
+                    string spv = "SP" + m["ServicePackMajorVersion"].ToString();
+                    string oa = "";
+                    // OSArchitecture is read inside a try so that a missing or unreadable value leaves
+                    // the architecture part empty instead of failing the whole report.
+                    try { oa = (string)m["OSArchitecture"]; } catch { }
+                    return string.Format("{0}{1}{2}", ((string)m["Caption"]).Trim(), " " + 
+                        ((ushort)m["ServicePackMajorVersion"] > 0 ? spv : ""), " " + oa).Trim(); ;
+                }
             }
 
             return "";
@@ -90,19 +91,20 @@ namespace NvApiBridgeReader
         {
             ManagementScope scope = new ManagementScope(@"\\.\root\CIMV2");
             ObjectQuery q = new ObjectQuery(@"Select Name, DriverVersion from Win32_VideoController ");
-            ManagementObjectSearcher s = new ManagementObjectSearcher(scope, q);
-            ManagementObjectCollection c = s.Get();
-
-            foreach (ManagementObject m in c)
+            using (ManagementObjectSearcher s = new ManagementObjectSearcher(scope, q))
+            using (ManagementObjectCollection c = s.Get())
             {
-                // Only the first adapter whose name starts with NVIDIA is used; other adapters are
-                // skipped.
-                if (((string)m["Name"]).ToUpper().StartsWith("NVIDIA"))
+                foreach (ManagementObject m in c)
                 {
-                    driverversion = ((string)m["DriverVersion"]).Trim();
-                    // Drops the first six characters, the length of the "NVIDIA" prefix matched
-                    // above, so "NVIDIA GeForce X" becomes "GeForce X".
-                    return ((string)m["Name"]).Substring(6).Trim();
+                    // Only the first adapter whose name starts with NVIDIA is used; other adapters are
+                    // skipped.
+                    if (((string)m["Name"]).ToUpper().StartsWith("NVIDIA"))
+                    {
+                        driverversion = ((string)m["DriverVersion"]).Trim();
+                        // Drops the first six characters, the length of the "NVIDIA" prefix matched
+                        // above, so "NVIDIA GeForce X" becomes "GeForce X".
+                        return ((string)m["Name"]).Substring(6).Trim();
+                    }
                 }
             }
 

@@ -45,7 +45,7 @@ namespace System.Management
     /// <summary>
     /// Runs a query in a scope
     /// </summary>
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         ObjectQuery query;
 
@@ -97,12 +97,19 @@ namespace System.Management
 
             return c;
         }
+
+        /// <summary>
+        /// Nothing to release: the stand-in holds no WMI handles
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>
     /// The instances a query found
     /// </summary>
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         internal List<ManagementObject> objects = new List<ManagementObject>();
 
@@ -113,6 +120,13 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return objects.GetEnumerator();
+        }
+
+        /// <summary>
+        /// Nothing to release: the stand-in holds no WMI handles
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 
