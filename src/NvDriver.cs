@@ -80,7 +80,7 @@ namespace NvApiBridgeReader
                     // the architecture part empty instead of failing the whole report.
                     try { oa = (string)m["OSArchitecture"]; } catch { }
                     return string.Format("{0}{1}{2}", ((string)m["Caption"]).Trim(), " " + 
-                        ((ushort)m["ServicePackMajorVersion"] > 0 ? spv : ""), " " + oa).Trim(); ;
+                        ((ushort)m["ServicePackMajorVersion"] > 0 ? spv : ""), " " + oa).Trim();
                 }
             }
 
@@ -195,7 +195,7 @@ namespace NvApiBridgeReader
                 temps[i] = r.Next(49, 89);
                 // With PCB set, odd indexes get type 8 (PCB) and even ones type 1 (GPU); for
                 // example, 3 sensors give GPU, PCB, GPU.
-                types[i] = (i % 2 != 0 && PCB != false) ? 8 : 1;
+                types[i] = (i % 2 != 0 && PCB) ? 8 : 1;
             }
         }
 
@@ -289,7 +289,7 @@ namespace NvApiBridgeReader
                 content.AppendLine(string.Format("BridgeModule:     {0}", module));
                 content.AppendLine(string.Format("ModuleVersion:    {0}", moduleversion));
                 content.AppendLine(string.Format("-----------------------------------------------"));
-                content.AppendLine(string.Format("CardName (NVAPI): {0}", (string)gni.Invoke(cla, null)));
+                content.AppendLine(string.Format("CardName (NVAPI): {0}", gni.Invoke(cla, null)));
                 content.AppendLine(string.Format("PCIe Link Width:  x{0}", glw.Invoke(cla, null)));
                 content.AppendLine(string.Format("-----------------------------------------------"));
                 // The bridge is called again here so the report shows live readings, not values
