@@ -18,10 +18,10 @@ namespace NvApiBridgeReader
         string moduleversion = "";
         string driverversion = "";
         string initException = "";
-        object cla;
-        MethodInfo gti;
-        MethodInfo gni;
-        MethodInfo glw;
+        object bridge;
+        MethodInfo getSensorsMethod;
+        MethodInfo getGPUNameMethod;
+        MethodInfo getPCIeLinkWidthMethod;
 
         bool initSuccess = false;
         int count = 0;
@@ -130,11 +130,11 @@ namespace NvApiBridgeReader
                 Assembly a = Assembly.LoadFrom(new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName + '\\' + module);
                 Type t = a.GetType("NVAPI_Bridge.NvDriver");
                 moduleversion = a.GetName().Version.ToString();
-                cla = Activator.CreateInstance(t);
+                bridge = Activator.CreateInstance(t);
 
-                gti = t.GetMethod("GetSensors");
-                gni = t.GetMethod("GetGPUName");
-                glw = t.GetMethod("GetPCIeLinkWidth");
+                getSensorsMethod = t.GetMethod("GetSensors");
+                getGPUNameMethod = t.GetMethod("GetGPUName");
+                getPCIeLinkWidthMethod = t.GetMethod("GetPCIeLinkWidth");
 
                 // The card name comes from WMI, not the bridge, and this call also fills
                 // driverversion as a side effect.
@@ -168,8 +168,8 @@ namespace NvApiBridgeReader
                 // Fresh 64-slot arrays are passed by reference to the bridge's GetSensors, which
                 // fills them in place; its return value becomes count, so the getters can only
                 // read slots below that count.
-                this.count = (int)gti.Invoke(cla, new object[2] { temps, types });
-                this.linkwidth = (int)glw.Invoke(cla, null);
+                this.count = (int)getSensorsMethod.Invoke(bridge, new object[2] { temps, types });
+                this.linkwidth = (int)getPCIeLinkWidthMethod.Invoke(bridge, null);
             }
         }
 
@@ -289,8 +289,8 @@ namespace NvApiBridgeReader
                 content.AppendLine(string.Format("BridgeModule:     {0}", module));
                 content.AppendLine(string.Format("ModuleVersion:    {0}", moduleversion));
                 content.AppendLine(string.Format("-----------------------------------------------"));
-                content.AppendLine(string.Format("CardName (NVAPI): {0}", gni.Invoke(cla, null)));
-                content.AppendLine(string.Format("PCIe Link Width:  x{0}", glw.Invoke(cla, null)));
+                content.AppendLine(string.Format("CardName (NVAPI): {0}", getGPUNameMethod.Invoke(bridge, null)));
+                content.AppendLine(string.Format("PCIe Link Width:  x{0}", getPCIeLinkWidthMethod.Invoke(bridge, null)));
                 content.AppendLine(string.Format("-----------------------------------------------"));
                 // The bridge is called again here so the report shows live readings, not values
                 // cached before the dump.
